@@ -25,7 +25,7 @@ public partial class SetupWindow : Window
     public SetupWindow(bool uninstall)
     {
         InitializeComponent();
-        RenderFallback.Watch(this, Logo);
+        RenderFallback.Watch(this, Logo, null);
         _uninstall = uninstall;
 
         foreach (var (tag, name) in SetupStrings.Languages)
