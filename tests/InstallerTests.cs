@@ -44,10 +44,11 @@ public sealed class InstallerTests : IDisposable
         var reports = new Reports();
         await Installer.InstallAsync(_folder, false, false, false, reports);
 
-        var files = Directory.GetFiles(Stub(), "*", SearchOption.AllDirectories);
-        Assert.Contains(files, f => Path.GetDirectoryName(f) != Stub());
+        var stub = Stub();
+        var files = Directory.GetFiles(stub, "*", SearchOption.AllDirectories);
+        Assert.Contains(files, f => Path.GetDirectoryName(f) != stub);
         foreach (var f in files)
-            Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(_folder, Path.GetRelativePath(Stub(), f))));
+            Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(_folder, Path.GetRelativePath(stub, f))));
         Assert.Equal((1.0, SetupStrings.S("setup_step_done")), reports.Seen[^1]);
         Assert.True(Installer.HasPayload);
         Assert.Equal(files.Sum(f => new FileInfo(f).Length), Installer.PayloadBytes);
