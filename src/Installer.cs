@@ -26,7 +26,7 @@ public static class Installer
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), AppName);
 
     public static string DesktopShortcut =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Mondi Radio.lnk");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), $"{AppName}.lnk");
 
     /// True when this exe carries the application inside.
     public static bool HasPayload =>

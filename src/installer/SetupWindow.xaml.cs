@@ -187,7 +187,7 @@ public partial class SetupWindow : Window
             InitialDirectory = Directory.Exists(FolderBox.Text) ? FolderBox.Text : Installer.DefaultFolder,
         };
         if (dialog.ShowDialog(this) == true)
-            FolderBox.Text = Path.Combine(dialog.FolderName, "Mondi Radio");
+            FolderBox.Text = Path.Combine(dialog.FolderName, Installer.AppName);
     }
 
     void Back_Click(object sender, RoutedEventArgs e) => Show(_page switch
