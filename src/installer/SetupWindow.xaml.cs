@@ -73,7 +73,7 @@ public partial class SetupWindow : Window
         FolderText.Text = S("setup_folder_text");
         FolderBox.Text = _folder;
         BrowseButton.Content = S("setup_folder_browse");
-        FolderSpace.Text = S("setup_folder_note");
+        FolderNote.Text = S("setup_folder_note");
 
         OptionsTitle.Text = S("setup_options_title");
         OptStartMenu.Content = S("setup_option_startmenu");
@@ -175,7 +175,7 @@ public partial class SetupWindow : Window
         Localize();
     }
 
-    void PrivacyAccept_Click(object sender, RoutedEventArgs e) => UpdateButtons();
+    void PrivacyAccept_Changed(object sender, RoutedEventArgs e) => UpdateButtons();
 
     void Browse_Click(object sender, RoutedEventArgs e)
     {
