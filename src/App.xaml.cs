@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using MondiRadio.UI;
 
 namespace MondiRadio.Setup;
 
@@ -9,7 +10,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
         if (e.Args.Any(a => a.Equals("--software", StringComparison.OrdinalIgnoreCase)))
-            MondiRadio.UI.RenderFallback.ForceSoftware("--software", null);
+            RenderFallback.ForceSoftware("--software", null);
         // It doubles as its own uninstaller: run as Uninstall.exe, or
         // launched with /uninstall.
         bool uninstallMode = e.Args.Any(a => a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase))

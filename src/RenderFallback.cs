@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -7,9 +8,9 @@ namespace MondiRadio.UI;
 
 public static class RenderFallback
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern nint GetDC(nint hwnd);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern int ReleaseDC(nint hwnd, nint hdc);
-    [System.Runtime.InteropServices.DllImport("gdi32.dll")] private static extern uint GetPixel(nint hdc, int x, int y);
+    [DllImport("user32.dll")] private static extern nint GetDC(nint hwnd);
+    [DllImport("user32.dll")] private static extern int ReleaseDC(nint hwnd, nint hdc);
+    [DllImport("gdi32.dll")] private static extern uint GetPixel(nint hdc, int x, int y);
 
     public static bool SoftwareForced => RenderOptions.ProcessRenderMode == RenderMode.SoftwareOnly;
 

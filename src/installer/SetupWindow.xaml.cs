@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using MondiRadio.UI;
 
 namespace MondiRadio.Setup;
@@ -29,7 +31,7 @@ public partial class SetupWindow : Window
         _uninstall = uninstall;
 
         foreach (var (tag, name) in SetupStrings.Languages)
-            LanguageBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = name, Tag = tag });
+            LanguageBox.Items.Add(new ComboBoxItem { Content = name, Tag = tag });
         LanguageBox.SelectedIndex = Math.Max(0, SetupStrings.Languages.ToList()
             .FindIndex(l => l.Tag == SetupStrings.Tag));
 
@@ -104,10 +106,10 @@ public partial class SetupWindow : Window
         Steps.Children.Clear();
         if (_uninstall) return;
         foreach (var key in InstallSteps)
-            Steps.Children.Add(new System.Windows.Controls.TextBlock
+            Steps.Children.Add(new TextBlock
             {
                 Text = S(key),
-                Foreground = System.Windows.Media.Brushes.White,
+                Foreground = Brushes.White,
                 FontSize = 13,
                 Margin = new Thickness(0, 4, 0, 4),
                 Opacity = 0.55,
@@ -123,10 +125,10 @@ public partial class SetupWindow : Window
             Page.Options => 3, Page.Progress => 4, _ => 5,
         };
         for (int i = 0; i < Steps.Children.Count; i++)
-            if (Steps.Children[i] is System.Windows.Controls.TextBlock t)
+            if (Steps.Children[i] is TextBlock t)
             {
                 t.Opacity = i == current ? 1 : 0.55;
-                t.FontWeight = i == current ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
+                t.FontWeight = i == current ? FontWeights.Bold : FontWeights.Normal;
             }
     }
 
@@ -166,9 +168,9 @@ public partial class SetupWindow : Window
     }
 
     /// cambiare lingua qui ridisegna la finestra nella nuova lingua: niente daccapi
-    void Language_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    void Language_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (LanguageBox.SelectedItem is not System.Windows.Controls.ComboBoxItem item) return;
+        if (LanguageBox.SelectedItem is not ComboBoxItem item) return;
         var tag = (string)item.Tag!;
         if (tag == SetupStrings.Tag) return;
         SetupStrings.Load(tag);
@@ -225,7 +227,7 @@ public partial class SetupWindow : Window
         }
     }
 
-    async System.Threading.Tasks.Task RunInstallAsync()
+    async Task RunInstallAsync()
     {
         if (Installer.IsRunning())
         {
@@ -257,7 +259,7 @@ public partial class SetupWindow : Window
         }
     }
 
-    async System.Threading.Tasks.Task RunUninstallAsync()
+    async Task RunUninstallAsync()
     {
         _working = true;
         Show(Page.Progress);
