@@ -83,7 +83,7 @@ public static class SetupStrings
         catch { return format; }
     }
 
-    /// lingue presentate sempre nella propria lingua, senza tradudi "English" per
+    /// lingue presentate sempre nella propria lingua, senza tradurre "English" per
     /// un lettore giapponese.
     public static readonly IReadOnlyList<(string Tag, string Name)> Languages =
     [
